@@ -13,27 +13,27 @@ namespace IdentityProviderLibrary.Messages
         /// <summary>
         ///     General Unexpected Error.
         /// </summary>
-        UnexpectedError,
+        Other,
 
         /// <summary>
         ///     Network error.
         /// </summary>
-        NetworkError,
+        CommunicationFailed,
 
         /// <summary>
         ///     Incoherent parameters.
         /// </summary>
-        ParameterError,
+        ParameterInvalid,
 
         /// <summary>
         ///     All errors linked with Client.
         /// </summary>
-        ClientError,
+        IdpError,
 
         /// <summary>
         ///     Permission error returned by cloud provider.
         /// </summary>
-        PermissionError,
+        Unauthorized,
 
         /// <summary>
         ///     Not found by cloud provider.
@@ -43,28 +43,28 @@ namespace IdentityProviderLibrary.Messages
         /// <summary>
         ///     Authorization error.
         /// </summary>
-        AuthorizationError,
+        AuthFailed,
 
         /// <summary>
         ///     Network connectivity issue or maximum retries attempted.
         /// </summary>
-        Timeout,
+        AuthTimeout,
 
             
         /// <summary>
         ///     An invalid token has been provided.
         /// </summary>
-        TokenError,
+        TokenInvalid,
             
         /// <summary>
         ///     The authorization is still pending.
         /// </summary>
-        AuthorizationPending,
+        AuthPending,
             
         /// <summary>
         ///     The polling process has been cancelled.
         /// </summary>
-        Canceled
+        AuthCanceled
 
     }
 

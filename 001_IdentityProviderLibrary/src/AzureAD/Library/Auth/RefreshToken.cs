@@ -1,5 +1,6 @@
 using IdentityModel.Client;
 using IdentityProviderLibrary.Messages;
+using TokenResponse = IdentityProviderLibrary.Messages.TokenResponse;
 
 using System;
 using System.Net.Http;

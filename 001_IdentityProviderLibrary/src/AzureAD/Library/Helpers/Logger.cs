@@ -1,4 +1,4 @@
-using IdentityProviderLibrary.IdProviderLibrary;
+using static IdentityProviderLibrary.IdProviderLibrary;
 using IdentityProviderLibrary.Messages;
 using System;
 using System.Diagnostics;

@@ -70,7 +70,7 @@ namespace AzureAD.Library.API.Graph
                 Objects = new List<Dictionary<string, object>>(),
                 NextLink = nextLink
             };
-            foreach (var value in graphResponse["value"])
+            foreach (JObject value in graphResponse["value"])
             {
                 value?.Remove("@odata.id");
                 value?.AddFirst(new JProperty("name",

@@ -76,7 +76,7 @@ namespace AzureAD.Library.API.Graph
                 NextLink = nextLink,
                 DeltaLink = deltaLink
             };
-            foreach (var value in graphResponse["value"])
+            foreach (JObject value in graphResponse["value"])
             {
                 value?.Remove("@odata.id");
                 // Checks @removed before deleting it; deleted entries get 1.

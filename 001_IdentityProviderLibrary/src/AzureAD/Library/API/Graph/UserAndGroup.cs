@@ -257,12 +257,10 @@ namespace AzureAD.Library.API.Graph
             // Normalizes fields in place before they are put into the $select clause.
             Parameter.CheckAndNormalizeFields(type, ref fields);
             var response = await GraphApi.Get($"v1.0/{GraphApi.GetNameOfResource(type)}/?$select={fields}&$filter=id eq '{EscapeFilterValue(id)}'", accessToken).ConfigureAwait(false);
-            // Takes only the first match. With an empty value array this yields null, and the
-            // method returns null without throwing.
-            var attributes = response["value"]?.First;
+            // Takes only the first match. A missing or empty value array throws
+            // KeyNotFoundException, which reaches GetAttributes and triggers the group fallback.
+            var attributes = (JObject)response["value"]?.First ?? throw new KeyNotFoundException();
             attributes?.Remove("@odata.id");
-            // ParseFromValue throws when value is missing or empty, so this throw reaches
-            // GetAttributes and triggers the group fallback.
             attributes?.AddFirst(new JProperty("name", ParseFromValue(GraphApi.GetNameOfDisplayName(type), response)));
             // Each AddFirst prepends, so type ends up before name. The type is stored as its enum
             // number, for example "1" for User.
