@@ -66,7 +66,7 @@ namespace AzureAD.Library.Auth
                     $"\nStatus code: {discovery.ErrorType}" +
                     $"\nError: {discovery.Error}" +
                     $"\nException: {discovery.Exception}" +
-                    $"\nHttpErrorReason: {discovery.HttpErrorReason}" +
+                    $"\nHttpErrorReason: {discovery.HttpResponse?.ReasonPhrase}" +
                     $"\nRawResponse: {discovery.Raw}");
             }
 

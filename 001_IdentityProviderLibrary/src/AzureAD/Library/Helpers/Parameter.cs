@@ -59,9 +59,8 @@ namespace AzureAD.Library.Helpers
 
             var mandatoryFields = objectType == ObjectType.User ? new List<string> { "id", "userPrincipalName" } : new List<string> { "id", "displayName" };
 
-            // The mandatory fields are always appended, even if already selected, so they may
-            // appear twice.
-            normalizedFields.AddRange(mandatoryFields);
+            // The mandatory fields are appended unless already selected, so each appears once.
+            normalizedFields.AddRange(mandatoryFields.Except(normalizedFields));
 
             fields = string.Join(",", normalizedFields);
         }
@@ -91,8 +90,8 @@ namespace AzureAD.Library.Helpers
 
             var validValues = new List<string> { "select_account", "consent", "login", "none" };
 
-            // Throws on a null prompt; the lowercased value is written back even when valid.
-            var lowerPrompt = prompt = prompt.ToLower();
+            // A null prompt counts as unknown; the lowercased value is written back even when valid.
+            var lowerPrompt = prompt = prompt?.ToLower();
 
             // Anything outside the four known values becomes empty, which means no explicit
             // prompt.

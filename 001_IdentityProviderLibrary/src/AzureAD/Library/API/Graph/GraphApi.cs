@@ -14,7 +14,8 @@ namespace AzureAD.Library.API.Graph
     internal class GraphApi
     {
         /// <summary>
-        /// String represents REST API for querying graph
+        /// String represents REST API for querying graph, unless the GRAPH_API_URL environment
+        /// variable names another base address
         /// </summary>
         private const string GraphApiUrl = "https://graph.microsoft.com/";
 
@@ -33,7 +34,7 @@ namespace AzureAD.Library.API.Graph
         /// <returns>REST API response</returns>
         internal async Task<Newtonsoft.Json.Linq.JObject> Get(string requestPath, string accessToken)
         {
-            return await GetFullRequestUri(GraphApiUrl + requestPath, accessToken).ConfigureAwait(false);
+            return await GetFullRequestUri((Environment.GetEnvironmentVariable("GRAPH_API_URL") ?? GraphApiUrl) + requestPath, accessToken).ConfigureAwait(false);
         }
 
         /// <summary>
