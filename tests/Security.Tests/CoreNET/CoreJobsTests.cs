@@ -55,7 +55,7 @@ namespace Security.Tests.CoreNET
             {
                 var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 using (var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1)))
-                using (var cert = new X509Certificate2(created.Export(X509ContentType.Pfx, "pw"), "pw", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet))
+                using (var cert = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx, "pw"), "pw", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet))
                 {
                     try
                     {
@@ -100,7 +100,7 @@ namespace Security.Tests.CoreNET
             Assert.Null(loader.LoadXmlTestDataFromFile(null));
         }
 
-        private class CapturingListener : TraceListener
+        internal class CapturingListener : TraceListener
         {
             public readonly List<string> Lines = new List<string>();
             public override void Write(string message) { }

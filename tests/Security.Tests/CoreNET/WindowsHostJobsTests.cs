@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -71,13 +70,6 @@ namespace Security.Tests.CoreNET
             }
         }
 
-        private class CapturingListener : TraceListener
-        {
-            public readonly List<string> Lines = new List<string>();
-            public override void Write(string message) { }
-            public override void WriteLine(string message) { lock (Lines) { Lines.Add(message); } }
-        }
-
         private static string NewThumbprint()
         {
             using (var key = RSA.Create(2048))
@@ -92,7 +84,7 @@ namespace Security.Tests.CoreNET
         public void BindCertificateToPort_BindsLeavesEqualAloneAndReplacesOther()
         {
             const string alreadyBound = "Certificate already properly bound, nothing to do.";
-            var listener = new CapturingListener();
+            var listener = new CoreJobsTests.CapturingListener();
             Trace.Listeners.Add(listener);
             try
             {

@@ -52,18 +52,19 @@ namespace Security.Tests.IdentityProvider
 
             using (var client = new HttpClient())
             {
-                for (int i = 0; ; i++)
+                for (int i = 0; i < 100; i++)
                 {
                     try
                     {
                         if (client.GetAsync(DiscoveryEndpoint).Result.StatusCode == HttpStatusCode.OK)
-                            break;
+                            return;
                     }
-                    catch (AggregateException) when (i < 100)
+                    catch (AggregateException)
                     {
                     }
                     Thread.Sleep(200);
                 }
+                throw new InvalidOperationException("The stand-in did not start at " + BaseUrl);
             }
         }
 
