@@ -31,13 +31,7 @@ app.MapGet("/{tenant}/v2.0/.well-known/openid-configuration", (HttpRequest r, st
     token_endpoint = $"{Origin(r)}/{tenant}/oauth2/v2.0/token",
     device_authorization_endpoint = $"{Origin(r)}/{tenant}/oauth2/v2.0/devicecode",
     userinfo_endpoint = $"{Origin(r)}/{tenant}/oidc/userinfo",
-    jwks_uri = $"{Origin(r)}/{tenant}/discovery/v2.0/keys",
-    response_types_supported = new[] { "code" },
-    grant_types_supported = new[] { "authorization_code", "client_credentials", "refresh_token", "urn:ietf:params:oauth:grant-type:device_code" },
-    code_challenge_methods_supported = new[] { "S256" },
-    id_token_signing_alg_values_supported = new[] { "RS256" },
-    subject_types_supported = new[] { "public" },
-    scopes_supported = new[] { "openid", "profile", "email", "offline_access" }
+    jwks_uri = $"{Origin(r)}/{tenant}/discovery/v2.0/keys"
 }));
 
 app.MapGet("/{tenant}/discovery/v2.0/keys", () => Results.Json(new { keys = new[] { tokens.Jwk() } }));
@@ -85,10 +79,10 @@ app.MapPost("/{tenant}/oauth2/v2.0/devicecode", async (HttpRequest r, string ten
 app.MapGet("/{tenant}/device", (HttpRequest r) =>
 {
     var grant = deviceCodes.Values.FirstOrDefault(g => g.UserCode == r.Query["user_code"]);
-    var dir = directory.Load();
-    var user = DirectoryData.User(dir, r.Query["login_hint"]) ?? dir["users"]!.AsArray()[0]!;
     if (grant == null)
         return Results.NotFound("That code was not recognised.");
+    var dir = directory.Load();
+    var user = DirectoryData.User(dir, r.Query["login_hint"]) ?? dir["users"]!.AsArray()[0]!;
     grant.UserId = (string)user["id"]!;
     return Results.Text($"{user["userPrincipalName"]} signed in. You can close this page.");
 });
