@@ -7,12 +7,12 @@ namespace Core.NET
     public class CertificateStoreMgr : ICertificateStoreMgr
     {
         /// <summary>
-        /// MachineKeySet stores the imported private key in the machine key store, and
-        /// PersistKeySet keeps it after the certificate object is released.
+        /// MachineKeySet stores the imported private key in the machine key store. It is not
+        /// persisted, so each lookup's copy is removed when its certificate object is released.
         /// </summary>
         private static X509KeyStorageFlags getX509KeyStorageFlags(bool exportable)
         {
-            X509KeyStorageFlags flags = X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.MachineKeySet;
+            X509KeyStorageFlags flags = X509KeyStorageFlags.MachineKeySet;
             if(exportable)
             {
                 flags |= X509KeyStorageFlags.Exportable;

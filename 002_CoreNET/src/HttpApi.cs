@@ -256,7 +256,8 @@ namespace Core.NET
 
         /// <summary>
         /// Reference-counts HttpInitialize/HttpTerminate across all instances through a static
-        /// counter. Only the instance that raises the count to 1 initializes, and the one that
+        /// counter, changed under a lock so that no instance goes on while another initializes or
+        /// terminates. Only the instance that raises the count to 1 initializes, and the one that
         /// brings it back to 0 terminates. Nested use, as when BindCertificateToPort calls the two
         /// helpers below, therefore initializes once and terminates only when the outermost
         /// instance is disposed.
@@ -264,6 +265,7 @@ namespace Core.NET
         internal class HttpInitializeHelper : IDisposable
         {
             private static long lCounter = 0;
+            private static readonly object CounterLock = new object();
 
             /// <summary>
             /// Set only by the instance that attempts initialization; later instances leave it at
@@ -273,38 +275,44 @@ namespace Core.NET
 
             public HttpInitializeHelper()
             {
-                if (System.Threading.Interlocked.Increment(ref lCounter) == 1)
+                lock (CounterLock)
                 {
-                    try
+                    if (System.Threading.Interlocked.Increment(ref lCounter) == 1)
                     {
-                        HTTPAPI_VERSION oVer = new HTTPAPI_VERSION();
-                        oVer.HttpApiMajorVersion = 1;
-                        oVer.HttpApiMinorVersion = 0;
+                        try
+                        {
+                            HTTPAPI_VERSION oVer = new HTTPAPI_VERSION();
+                            oVer.HttpApiMajorVersion = 1;
+                            oVer.HttpApiMinorVersion = 0;
 
-                        LastError = HttpInitialize(oVer, 0x00000002, IntPtr.Zero);
-                        // Undo the increment on failure so the next instance retries
-                        // initialization. It also keeps Dispose from calling HttpTerminate for a
-                        // start that failed.
-                        if(LastError!=0) System.Threading.Interlocked.Decrement(ref lCounter);
-                    }
-                    catch(Exception)
-                    {
-                        System.Threading.Interlocked.Decrement(ref lCounter);
-                        // Any nonzero value makes callers treat initialization as failed.
-                        LastError = 6;
-                    }
-                    // We did manage to increment the ref count and are the first
-                    // time out of the gate
+                            LastError = HttpInitialize(oVer, 0x00000002, IntPtr.Zero);
+                            // Undo the increment on failure so the next instance retries
+                            // initialization. It also keeps Dispose from calling HttpTerminate for a
+                            // start that failed.
+                            if(LastError!=0) System.Threading.Interlocked.Decrement(ref lCounter);
+                        }
+                        catch(Exception)
+                        {
+                            System.Threading.Interlocked.Decrement(ref lCounter);
+                            // Any nonzero value makes callers treat initialization as failed.
+                            LastError = 6;
+                        }
+                        // We did manage to increment the ref count and are the first
+                        // time out of the gate
 
+                    }
                 }
             }
             public void Dispose()
             {
-                // A failed first instance already brought the count to 0, so it skips
-                // HttpTerminate here.
-                if (lCounter > 0 && System.Threading.Interlocked.Decrement(ref lCounter) == 0)
+                // A failed first instance already gave its count back, so it skips the decrement
+                // and HttpTerminate here.
+                lock (CounterLock)
                 {
-                    HttpTerminate(0x00000002, IntPtr.Zero);
+                    if (LastError == 0 && System.Threading.Interlocked.Decrement(ref lCounter) == 0)
+                    {
+                        HttpTerminate(0x00000002, IntPtr.Zero);
+                    }
                 }
             }
         }
@@ -426,6 +434,7 @@ namespace Core.NET
                     // leaves that pointer at zero.
                     if(!configIntPtr.Equals(IntPtr.Zero))
                     {
+                        Marshal.DestroyStructure(configIntPtr, typeof(HTTP_SERVICE_CONFIG_SSL_SET));
                         Marshal.FreeHGlobal(configIntPtr);
                     }
                     if(!ipOffset.Equals(IntPtr.Zero))

@@ -298,12 +298,12 @@ namespace IdentityProviderLibrary
             try
             {
                 response = await new API.Graph.UserAndGroup(log).GetAvailableFields(ObjectType.Group).ConfigureAwait(false);
+                log.LogInformation("AvailableFields: " + JsonConvert.SerializeObject(response.AvailableFields));
             }
             catch (Exception ex)
             {
                 log.LogException(ex);
                 response.SetErrorCode(ex);
-                log.LogInformation("AvailableFields: " + JsonConvert.SerializeObject(response.AvailableFields));
             }
             log.LogReturnCode(response);
             return response;

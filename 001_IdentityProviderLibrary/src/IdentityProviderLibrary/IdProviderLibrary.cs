@@ -221,7 +221,6 @@ namespace IdentityProviderLibrary
             {
                 Parameter.CheckIsNullOrEmpty(nameof(discoveryEndpoint), discoveryEndpoint, log);
                 Parameter.CheckIsNullOrEmpty(nameof(clientId), clientId, log);
-                Parameter.CheckIsNullOrEmpty(nameof(clientSecret), clientSecret, log);
                 Parameter.CheckIsNullOrEmpty(nameof(authorizationCode), authorizationCode, log);
                 Parameter.CheckIsNullOrEmpty(nameof(codeVerifier), codeVerifier, log);
                 Parameter.CheckIsNullOrEmpty(nameof(authorizeUrl), authorizeUrl, log);

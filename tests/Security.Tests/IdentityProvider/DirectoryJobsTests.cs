@@ -21,6 +21,7 @@ namespace Security.Tests.IdentityProvider
         private const string Sales = "b0000000-0000-0000-0000-000000000001";
         private const string AllStaff = "b0000000-0000-0000-0000-000000000002";
         private const string TeamSite = "b0000000-0000-0000-0000-000000000003";
+        private const string Newsletter = "b0000000-0000-0000-0000-000000000004";
 
         private readonly StandInFixture standIn;
         private readonly string token;
@@ -60,6 +61,20 @@ namespace Security.Tests.IdentityProvider
             Assert.Equal(ErrorCode.NotFound, unknown.ErrorCode);
             var unknownGroup = await AzureAdLibrary.GetIdForUserNameOrGroupNameAsync(token, "No Such Group", ObjectType.Undefined, null);
             Assert.Equal(ErrorCode.NotFound, unknownGroup.ErrorCode);
+
+            // A guest's user principal name carries #EXT#, which must reach the service whole.
+            var directory = JsonNode.Parse(standIn.SampleDirectory);
+            try
+            {
+                directory["users"].AsArray().Add(new JsonObject { ["id"] = "a0000000-0000-0000-0000-000000000005", ["userPrincipalName"] = "erin_example.org#EXT#@contoso.test" });
+                File.WriteAllText(standIn.DirectoryFile, directory.ToJsonString());
+                var guest = await AzureAdLibrary.GetIdForUserNameOrGroupNameAsync(token, "erin_example.org#EXT#@contoso.test", ObjectType.User, null);
+                Assert.Equal("a0000000-0000-0000-0000-000000000005", guest.Id);
+            }
+            finally
+            {
+                File.WriteAllText(standIn.DirectoryFile, standIn.SampleDirectory);
+            }
         }
 
         [Fact]
@@ -93,6 +108,9 @@ namespace Security.Tests.IdentityProvider
             var unified = await AzureAdLibrary.IsSecurityGroupAsync(token, TeamSite, null);
             Assert.False(unified.IsError, unified.ErrorMessage);
             Assert.False(unified.IsSecurityGroup);
+            var distributionList = await AzureAdLibrary.IsSecurityGroupAsync(token, Newsletter, null);
+            Assert.False(distributionList.IsError, distributionList.ErrorMessage);
+            Assert.False(distributionList.IsSecurityGroup);
         }
 
         [Fact]
@@ -128,6 +146,12 @@ namespace Security.Tests.IdentityProvider
 
             var members = await AzureAdLibrary.ListUserAsync(token, new SearchCriteriaForUsersRequest { MaxItems = 10, GroupId = Sales, OrderByPrincipalName = true }, null, null);
             Assert.Equal(new[] { Alice, Carol }, members.Objects.Select(o => o["id"].ToString()));
+
+            // A group listing started while the users are on their way leaves the users' names alone.
+            var users = AzureAdLibrary.ListUserAsync(token, criteria, null, null);
+            var groups = AzureAdLibrary.ListGroupAsync(token, new SearchCriteriaRequest { MaxItems = 10 }, null, null);
+            Assert.Equal(first.Objects.Select(o => o["name"].ToString()), (await users).Objects.Select(o => o["name"].ToString()));
+            Assert.False((await groups).IsError);
 
             var tooFew = await AzureAdLibrary.ListUserAsync(token, new SearchCriteriaForUsersRequest { MaxItems = 5 }, null, null);
             Assert.Equal(ErrorCode.ParameterInvalid, tooFew.ErrorCode);

@@ -87,6 +87,12 @@ namespace Security.Tests.IdentityProvider
             Assert.False(refreshed.IsError, refreshed.ErrorMessage);
             Assert.NotEqual(login.RefreshToken, refreshed.RefreshToken);
             Assert.Equal(AliceId, (await IdProviderLibrary.ValidateTokenAsync(StandInFixture.ClientId, refreshed.AccessToken, null)).Id);
+
+            // A public client proves the code with its PKCE verifier alone, without a secret.
+            var publicCode = await IdProviderLibrary.GetAuthorizationCodeAsync(standIn.DiscoveryEndpoint, StandInFixture.ClientId, listenerUrl, 1, null, null, null);
+            var publicLogin = await IdProviderLibrary.AuthWithAuthorizationCodeAsync(standIn.DiscoveryEndpoint, StandInFixture.ClientId, null, publicCode.Code, publicCode.CodeVerifier, publicCode.AuthorizeUrl, null);
+            Assert.False(publicLogin.IsError, publicLogin.ErrorMessage);
+            Assert.Equal(AliceId, publicLogin.UserId);
         }
 
         private static async Task Approve(DeviceAuthResponse device)
@@ -132,6 +138,13 @@ namespace Security.Tests.IdentityProvider
             {
                 var cancelled = await IdProviderLibrary.WaitAuthWithDeviceCodeAsync(standIn.DiscoveryEndpoint, StandInFixture.ClientId, unapproved.DeviceCode, unapproved.IntervalInSeconds, cancel.Token, null);
                 Assert.Equal(ErrorCode.AuthCanceled, cancelled.ErrorCode);
+            }
+
+            // A code the service refuses ends the wait with its error instead of polling on.
+            using (var cancel = new CancellationTokenSource(5000))
+            {
+                var expired = await IdProviderLibrary.WaitAuthWithDeviceCodeAsync(standIn.DiscoveryEndpoint, StandInFixture.ClientId, "no-such-device-code", 1, cancel.Token, null);
+                Assert.Equal(ErrorCode.AuthFailed, expired.ErrorCode);
             }
         }
 

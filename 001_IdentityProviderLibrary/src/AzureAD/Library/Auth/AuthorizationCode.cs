@@ -60,11 +60,17 @@ namespace AzureAD.Library.Auth
             OpenBrowser(response.AuthorizeUrl);
             Log.LogInformation("Waiting for authorization code.", nameof(GetAuthorizationCode));
             var httpListenerContext = Listener.GetContext(timeoutInMinutes, listenerUrl, response.State, cancellationToken);
-            var codeResponse = await GetCodeFromAuthorize(httpListenerContext.Request).ConfigureAwait(false);
-
-            // Sends an HTTP response to the browser.
-            await SendResponseToBrowserAsync(httpListenerContext.Response).ConfigureAwait(false);
-            Listener.StopListenerIfThereIsNoActiveState(listenerUrl, response.State);
+            CodeResponse codeResponse;
+            try
+            {
+                codeResponse = await GetCodeFromAuthorize(httpListenerContext.Request).ConfigureAwait(false);
+            }
+            finally
+            {
+                // Sends an HTTP response to the browser, also when the redirect carries an error.
+                await SendResponseToBrowserAsync(httpListenerContext.Response).ConfigureAwait(false);
+                Listener.StopListenerIfThereIsNoActiveState(listenerUrl, response.State);
+            }
 
             if (!string.IsNullOrEmpty(codeResponse.Code))
             {

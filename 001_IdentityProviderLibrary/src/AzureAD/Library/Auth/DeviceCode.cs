@@ -25,7 +25,7 @@ namespace AzureAD.Library.Auth
 
         internal async Task<DeviceAuthResponse> Start(string discoveryEndpoint, string clientId, string language)
         {
-            var client = new HttpClient();
+            using var client = new HttpClient();
             string deviceAuthorizationEndpoint = await EndpointDiscovery.GetDeviceAuthorizationEndpoint(discoveryEndpoint).ConfigureAwait(false);
             // The mkt query passes the display language to the endpoint, and offline_access asks
             // for a refresh token.
@@ -96,16 +96,17 @@ namespace AzureAD.Library.Auth
 
         internal async Task<LoginResponse> WaitAuthWithDeviceCode(string discoveryEndpoint, string clientId, string deviceCode, int intervalInSeconds, CancellationToken cancellationToken)
         {
-            // Every failure, pending approval or otherwise, is retried after the interval. For
-            // example, 5 seconds gives a 5000 ms delay. Only cancellation ends the loop, and it is
-            // checked between attempts.
+            // A pending approval (authorization_pending or slow_down) is retried after the
+            // interval. For example, 5 seconds gives a 5000 ms delay. Any other failure, such as a
+            // denied or expired code, ends the loop, and so does cancellation, which is checked
+            // between attempts.
             while (!cancellationToken.IsCancellationRequested)
             {
                 try
                 {
                     return await CheckAuthWithDeviceCode(discoveryEndpoint, clientId, deviceCode).ConfigureAwait(false);
                 }
-                catch
+                catch (UnauthorizedAccessException ex) when (ex.Message == "authorization_pending" || ex.Message == "slow_down")
                 {
                     await Task.Delay(intervalInSeconds * 1000).ConfigureAwait(false);
                 }

@@ -11,6 +11,7 @@ namespace AzureAD.Library.Auth
     internal class EndpointDiscovery
     {
         private static KeyValuePair<string, DiscoveryCache> CacheForUrl;
+        private static readonly object CacheLock = new object();
 
         internal async Task<EndpointResponse> GetEndpoints(string discoveryEndpoint)
         {
@@ -51,14 +52,19 @@ namespace AzureAD.Library.Auth
 
             discoveryEndpoint = new Uri(discoveryEndpoint).GetLeftPart(UriPartial.Path);
 
-            if (CacheForUrl.Key != discoveryEndpoint)
+            DiscoveryCache cache;
+            lock (CacheLock)
             {
-                CacheForUrl = new KeyValuePair<string, DiscoveryCache>(
-                    discoveryEndpoint,
-                    new DiscoveryCache(discoveryEndpoint, new DiscoveryPolicy { ValidateIssuerName = false, ValidateEndpoints = false })
-                );
+                if (CacheForUrl.Key != discoveryEndpoint)
+                {
+                    CacheForUrl = new KeyValuePair<string, DiscoveryCache>(
+                        discoveryEndpoint,
+                        new DiscoveryCache(discoveryEndpoint, new DiscoveryPolicy { ValidateIssuerName = false, ValidateEndpoints = false })
+                    );
+                }
+                cache = CacheForUrl.Value;
             }
-            var discovery = await CacheForUrl.Value.GetAsync().ConfigureAwait(false);
+            var discovery = await cache.GetAsync().ConfigureAwait(false);
 
             if (discovery?.IsError == true)
             {

@@ -8,7 +8,8 @@ namespace AzureAD.Library.Helpers
 {
     /// <summary>
     /// Listener URL, HTTP listener and pending states are static, so every instance shares one
-    /// listener. It stays open until the last registered state has finished.
+    /// listener. It stays open until the last registered state has finished; the states and the
+    /// listener change only under a lock on the set of states.
     /// </summary>
     internal class Listener
     {
@@ -35,10 +36,13 @@ namespace AzureAD.Library.Helpers
                 throw new ArgumentException("Different listener URLs");
             }
 
-            StartHttpListener();
-            // The state is added only after the listener has started, so a failed start leaves no
-            // state behind.
-            ActiveAuthStates.Add(state);
+            lock (ActiveAuthStates)
+            {
+                StartHttpListener();
+                // The state is added only after the listener has started, so a failed start leaves
+                // no state behind.
+                ActiveAuthStates.Add(state);
+            }
             Log.LogInformation($"Listener [{listenerUrl}] checks for this state: {state}", nameof(Initialize));
         }
 
@@ -69,17 +73,20 @@ namespace AzureAD.Library.Helpers
 
         internal void StopListenerIfThereIsNoActiveState(string listenerUrl, string state)
         {
-            ActiveAuthStates.Remove(state);
-            Log.LogInformation("State is finished: " + state, nameof(StopListenerIfThereIsNoActiveState));
-            // Only the last remaining state stops the listener. Other sign-ins keep waiting on it.
-            if (ActiveAuthStates.Count == 0)
+            lock (ActiveAuthStates)
             {
-                Log.LogInformation($"Listener is stopped: {listenerUrl}", nameof(StopListenerIfThereIsNoActiveState));
-                AuthListener.Stop();
-            }
-            else
-            {
-                Log.LogInformation($"This listener is still waiting for other states: {listenerUrl}", nameof(StopListenerIfThereIsNoActiveState));
+                ActiveAuthStates.Remove(state);
+                Log.LogInformation("State is finished: " + state, nameof(StopListenerIfThereIsNoActiveState));
+                // Only the last remaining state stops the listener. Other sign-ins keep waiting on it.
+                if (ActiveAuthStates.Count == 0)
+                {
+                    Log.LogInformation($"Listener is stopped: {listenerUrl}", nameof(StopListenerIfThereIsNoActiveState));
+                    AuthListener.Stop();
+                }
+                else
+                {
+                    Log.LogInformation($"This listener is still waiting for other states: {listenerUrl}", nameof(StopListenerIfThereIsNoActiveState));
+                }
             }
         }
 

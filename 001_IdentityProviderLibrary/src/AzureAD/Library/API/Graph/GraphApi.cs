@@ -52,7 +52,7 @@ namespace AzureAD.Library.API.Graph
             }
 
             // Send the GET request to add all the required HTTP request headers
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             HttpRequestHeaders headers = client.DefaultRequestHeaders;
             // Sets the valid Accept header to continue.
             if (headers.Accept == null || (from m in headers.Accept where m.MediaType == "application/json" select m).Count<MediaTypeWithQualityHeaderValue>() == 0)
@@ -65,7 +65,7 @@ namespace AzureAD.Library.API.Graph
             // objects.
             headers.Add("ConsistencyLevel", "eventual");
             Log.LogInformation("  requestUri: " + requestUri, nameof(this.GetFullRequestUri));
-            var response = await client.GetAsync(requestUri ?? string.Empty).ConfigureAwait(false);
+            using var response = await client.GetAsync(requestUri ?? string.Empty).ConfigureAwait(false);
 
             if (response.IsSuccessStatusCode)
             {
@@ -95,11 +95,12 @@ namespace AzureAD.Library.API.Graph
         /// This function handles error responses
         /// </summary>
         /// <param name="response">Response content</param>
-        /// <returns>Null :)</returns>
+        /// <returns>Never returns; every failure throws</returns>
         private async Task<Newtonsoft.Json.Linq.JObject> FailedResponse(HttpResponseMessage response)
         {
-            // Callers must handle three outcomes: access errors and bad or missing resources
-            // throw, while any other failure is logged and returns null.
+            // Access errors and bad or missing resources throw their own exceptions, while any
+            // other failure, such as throttling or a server error, is logged and throws
+            // HttpRequestException.
             switch (response.StatusCode)
             {
                 case HttpStatusCode.Forbidden:
@@ -113,7 +114,7 @@ namespace AzureAD.Library.API.Graph
                     throw new KeyNotFoundException();
                 default:
                     Log.LogError($"Failed to call the web API: [{response.StatusCode}] {await response.Content.ReadAsStringAsync().ConfigureAwait(false)}", nameof(this.FailedResponse));
-                    return null;
+                    throw new HttpRequestException($"Failed to call the web API: [{response.StatusCode}]");
             }
         }
         #endregion

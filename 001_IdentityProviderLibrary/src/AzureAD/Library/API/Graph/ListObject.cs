@@ -14,10 +14,9 @@ namespace AzureAD.Library.API.Graph
         private readonly Logger Log;
         private readonly GraphApi GraphApi;
         /// <summary>
-        /// Static, so constructing another ListObject changes the type seen by every instance,
-        /// including the name lookup in CreateResponse.
+        /// Users or groups, for this instance alone, including the name lookup in CreateResponse.
         /// </summary>
-        private static ObjectType Type;
+        private readonly ObjectType Type;
 
         internal ListObject(Logger log, ObjectType type)
         {
@@ -63,7 +62,7 @@ namespace AzureAD.Library.API.Graph
         /// <summary>
         /// Throws if the response has no value array.
         /// </summary>
-        private static ListObjectResponse CreateResponse(JObject graphResponse)
+        private ListObjectResponse CreateResponse(JObject graphResponse)
         {
             var nextLink = graphResponse["@odata.nextLink"]?.ToString();
             var response = new ListObjectResponse {

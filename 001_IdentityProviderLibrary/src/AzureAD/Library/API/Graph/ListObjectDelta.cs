@@ -16,9 +16,9 @@ namespace AzureAD.Library.API.Graph
         private readonly Logger Log;
         private readonly GraphApi GraphApi;
         /// <summary>
-        /// Static and shared across instances, like ListObject.Type.
+        /// Users or groups, for this instance alone, like ListObject.Type.
         /// </summary>
-        private static ObjectType Type;
+        private readonly ObjectType Type;
 
         internal ListObjectDelta(Logger log, ObjectType type)
         {
@@ -42,10 +42,10 @@ namespace AzureAD.Library.API.Graph
         private async Task<ListObjectDeltaResponse> NewSearch(string accessToken, string fields)
         {
             // The fields argument is applied only when filtering each entry; the request itself
-            // always selects every user field.
+            // always selects every field of its type.
             const int maxItems = 100;
             var resource = $"{GraphApi.GetNameOfResource(Type)}/delta";
-            var availableFields = string.Join(",", UserAndGroup.AvailableFieldsForUsers);
+            var availableFields = string.Join(",", Type == ObjectType.User ? UserAndGroup.AvailableFieldsForUsers : UserAndGroup.AvailableFieldsForGroups);
             var response = await GraphApi.Get($"v1.0/{resource}/?$top={maxItems}&$select={availableFields}&$count=true", accessToken).ConfigureAwait(false);
             return CreateResponse(response, fields);
         }
@@ -64,10 +64,10 @@ namespace AzureAD.Library.API.Graph
             return CreateResponse(response, fields);
         }
 
-        private static ListObjectDeltaResponse CreateResponse(JObject graphResponse, string fields)
+        private ListObjectDeltaResponse CreateResponse(JObject graphResponse, string fields)
         {
-            // operation is appended so it survives the field filter below.
-            fields = fields + ",operation";
+            // name and operation are appended so they survive the field filter below.
+            fields = fields + ",name,operation";
             var nextLink = graphResponse["@odata.nextLink"]?.ToString();
             var deltaLink = graphResponse["@odata.deltaLink"]?.ToString();
             var response = new ListObjectDeltaResponse
@@ -84,9 +84,8 @@ namespace AzureAD.Library.API.Graph
                 value?.Remove("@removed");
                 value?.AddFirst(new JProperty("name", value[GraphApi.GetNameOfDisplayName(Type)]));
                 var returnedObject = value?.ToObject<Dictionary<string, object>>();
-                // Contains does a substring test on the comma-joined text. For example, with
-                // fields "mail", a key named "ail" would also pass.
-                var filteredObject = returnedObject?.Where(i => fields.Contains(i.Key)).ToDictionary(x => x.Key, x => x.Value);
+                // Only whole field names pass: with fields "mail", a key named "ail" does not.
+                var filteredObject = returnedObject?.Where(i => fields.Split(',').Contains(i.Key)).ToDictionary(x => x.Key, x => x.Value);
                 // Every requested field appears in the output, set to null when the service
                 // omitted it.
                 AddRequiredNullFieldsToResponse(fields, filteredObject);

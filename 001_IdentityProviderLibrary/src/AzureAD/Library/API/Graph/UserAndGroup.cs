@@ -17,10 +17,9 @@ namespace AzureAD.Library.API.Graph
     {
         private readonly GraphApi GraphApi;
         /// <summary>
-        /// Static, so each new instance replaces the logger used by every instance's
-        /// ParseDisplayNameFromMember.
+        /// The logger of this instance's ParseDisplayNameFromMember.
         /// </summary>
-        private static Logger Log;
+        private readonly Logger Log;
         
         /// <summary>
         /// Fields a caller may select for users. Delta queries always request this whole list and
@@ -206,13 +205,14 @@ namespace AzureAD.Library.API.Graph
         
         internal async Task<SecurityGroupResponse> IsSecurityGroup(string accessToken, string id)
         {
-            var response = await GraphApi.Get($"v1.0/groups/?$select=groupTypes,visibility&$filter=id eq '{EscapeFilterValue(id)}'", accessToken).ConfigureAwait(false);
+            var response = await GraphApi.Get($"v1.0/groups/?$select=groupTypes,securityEnabled,visibility&$filter=id eq '{EscapeFilterValue(id)}'", accessToken).ConfigureAwait(false);
             // Throws KeyNotFoundException when no group has this id.
             var groupTypes = ParseFromValue("groupTypes", response);
             return new SecurityGroupResponse
             {
                 Id = id,
-                IsSecurityGroup = string.IsNullOrEmpty(groupTypes)
+                // A distribution list also has no groupTypes, but is not security enabled.
+                IsSecurityGroup = string.IsNullOrEmpty(groupTypes) && ParseFromValue("securityEnabled", response) == bool.TrueString
             };
         }
         
@@ -282,8 +282,8 @@ namespace AzureAD.Library.API.Graph
         private async Task<string> GetIdForUserName(string accessToken, string name)
         {
             // A user can be addressed by principal name directly in the path, so no filter is used
-            // here. The name is inserted without escaping.
-            var response = await GraphApi.Get($"v1.0/users/{name}?$select=id", accessToken).ConfigureAwait(false);
+            // here. The name is escaped, so a guest's #EXT# stays part of the path.
+            var response = await GraphApi.Get($"v1.0/users/{Uri.EscapeDataString(name)}?$select=id", accessToken).ConfigureAwait(false);
             var value = response["id"];
             // A missing id property becomes KeyNotFoundException, which the callers use as the
             // signal to try the group path.
@@ -339,7 +339,7 @@ namespace AzureAD.Library.API.Graph
             return value.Select(i => i[selected]).Values<string>().FirstOrDefault();
         }
         
-        private static Dictionary<string, string> ParseDisplayNameFromMember(JObject graphResponse)
+        private Dictionary<string, string> ParseDisplayNameFromMember(JObject graphResponse)
         {
             var value = graphResponse["value"];
             if (value == null || !value.HasValues)
