@@ -37,7 +37,7 @@ namespace Core.NET
         /// <summary>
         /// Bit mask tested against SupportedFeatures; each feature owns one bit.
         /// </summary>
-        private const UInt32 EQBRAND_SUPPORTEDFEATURE_GUESTACCT = (UInt32)0x00000001;
+        private const UInt32 EQBRAND_SUPPORTEDFEATURE_GUESTACCT = 0x00000001;
 
         private const int ID_PRODUCTTYPE = 100;
 

@@ -242,7 +242,7 @@ namespace EvlaVo
                 string fullmsg = string.Format("[PID {0}] [{1}] {2}\r\n", Process.GetCurrentProcess().Id.ToString("X"), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff"), newMsg);
                 // Each message opens and appends to the file. A failure is reported only to the
                 // console, so the original message is not written to the file.
-                File.AppendAllText(TraceFile, (string) fullmsg);
+                File.AppendAllText(TraceFile, fullmsg);
 			}
 			catch (Exception traceExc)
 			{

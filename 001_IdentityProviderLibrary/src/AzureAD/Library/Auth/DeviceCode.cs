@@ -43,7 +43,7 @@ namespace AzureAD.Library.Auth
             }
 
             // The message is read from the raw JSON and is null when the response has none.
-            var result = new DeviceAuthResponse
+            return new DeviceAuthResponse
             {
                 VerificationUri = response.VerificationUri,
                 VerificationUriComplete = response.VerificationUriComplete,
@@ -52,8 +52,6 @@ namespace AzureAD.Library.Auth
                 DeviceCode = response.DeviceCode,
                 IntervalInSeconds = response.Interval
             };
-
-            return result;
         }
 
         internal async Task<LoginResponse> CheckAuthWithDeviceCode(string discoveryEndpoint, string clientId, string deviceCode)

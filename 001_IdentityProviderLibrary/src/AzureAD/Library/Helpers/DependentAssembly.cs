@@ -36,7 +36,7 @@ namespace AzureAD.Library.Helpers
 
             var xDoc = XElement.Load(configFilePath);
 
-            var query = xDoc.Descendants().Cast<XElement>().Where(e => e.Name.LocalName == "dependentAssembly");
+            var query = xDoc.Descendants().Where(e => e.Name.LocalName == "dependentAssembly");
 
             // Each dictionary merges attributes from every descendant of one dependentAssembly
             // element; a repeated attribute name throws on ToDictionary.

@@ -37,22 +37,22 @@ namespace AzureAD.Library.Helpers
 
         internal void LogInformation(string message, [CallerMemberName] string memberName = "")
         {
-            Function?.Invoke(Context, Helpers.Logger.LogLevel.Information, memberName + ": " + message);
+            Function?.Invoke(Context, LogLevel.Information, memberName + ": " + message);
         }
 
         internal void LogWarning(string message, [CallerMemberName] string memberName = "")
         {
-            Function?.Invoke(Context, Helpers.Logger.LogLevel.Warning, memberName + ": " + message);
+            Function?.Invoke(Context, LogLevel.Warning, memberName + ": " + message);
         }
 
         internal void LogError(string message, [CallerMemberName] string memberName = "")
         {
-            Function?.Invoke(Context, Helpers.Logger.LogLevel.Error, memberName + ": " + message);
+            Function?.Invoke(Context, LogLevel.Error, memberName + ": " + message);
         }
 
         internal void LogException(Exception exception, [CallerMemberName] string memberName = "")
         {
-            Function?.Invoke(Context, Helpers.Logger.LogLevel.Error, $"{memberName}: {exception}");
+            Function?.Invoke(Context, LogLevel.Error, $"{memberName}: {exception}");
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace AzureAD.Library.Helpers
             var returnedCode = $"returned: {(int)response.ErrorCode} - {response.ErrorMessage}";
 
             // The level follows IsError, so successful responses log as Information.
-            Function?.Invoke(Context, response.IsError ? Helpers.Logger.LogLevel.Error : Helpers.Logger.LogLevel.Information, memberName + " " + returnedCode);
+            Function?.Invoke(Context, response.IsError ? LogLevel.Error : LogLevel.Information, memberName + " " + returnedCode);
         }
 
         /// <summary>

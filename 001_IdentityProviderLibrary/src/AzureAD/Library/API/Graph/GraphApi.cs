@@ -55,7 +55,7 @@ namespace AzureAD.Library.API.Graph
             using HttpClient client = new HttpClient();
             HttpRequestHeaders headers = client.DefaultRequestHeaders;
             // Sets the valid Accept header to continue.
-            if (headers.Accept == null || (from m in headers.Accept where m.MediaType == "application/json" select m).Count<MediaTypeWithQualityHeaderValue>() == 0)
+            if (headers.Accept == null || (from m in headers.Accept where m.MediaType == "application/json" select m).Count() == 0)
             {
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             }
@@ -86,9 +86,8 @@ namespace AzureAD.Library.API.Graph
         private static async Task<Newtonsoft.Json.Linq.JObject> SuccessResponse(HttpResponseMessage response)
         {
             string content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            dynamic data = Newtonsoft.Json.JsonConvert.DeserializeObject(content);
             // Yields null when the body is a JSON array, a scalar or empty, not only on failure.
-            return data as Newtonsoft.Json.Linq.JObject;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject(content) as Newtonsoft.Json.Linq.JObject;
         }
 
         /// <summary>
