@@ -48,8 +48,7 @@ namespace Core.NET
         internal static extern uint HttpTerminate(uint Flags, IntPtr pReserved);
 
         /// <summary>
-        /// This is the flags value for HttpInitialize and HttpTerminate. The helper below passes
-        /// the literal 0x00000002, which is the same value.
+        /// This is the flags value for HttpInitialize and HttpTerminate.
         /// </summary>
         internal const uint HTTP_INITIALIZE_CONFIG = 0x00000002;
 
@@ -285,17 +284,17 @@ namespace Core.NET
                             oVer.HttpApiMajorVersion = 1;
                             oVer.HttpApiMinorVersion = 0;
 
-                            LastError = HttpInitialize(oVer, 0x00000002, IntPtr.Zero);
+                            LastError = HttpInitialize(oVer, HTTP_INITIALIZE_CONFIG, IntPtr.Zero);
                             // Undo the increment on failure so the next instance retries
                             // initialization. It also keeps Dispose from calling HttpTerminate for a
                             // start that failed.
-                            if(LastError!=0) System.Threading.Interlocked.Decrement(ref lCounter);
+                            if(LastError!=SystemErrorCodes.ERROR_SUCCESS) System.Threading.Interlocked.Decrement(ref lCounter);
                         }
                         catch(Exception)
                         {
                             System.Threading.Interlocked.Decrement(ref lCounter);
                             // Any nonzero value makes callers treat initialization as failed.
-                            LastError = 6;
+                            LastError = SystemErrorCodes.ERROR_INVALID_HANDLE;
                         }
                         // We did manage to increment the ref count and are the first
                         // time out of the gate
@@ -309,9 +308,9 @@ namespace Core.NET
                 // and HttpTerminate here.
                 lock (CounterLock)
                 {
-                    if (LastError == 0 && System.Threading.Interlocked.Decrement(ref lCounter) == 0)
+                    if (LastError == SystemErrorCodes.ERROR_SUCCESS && System.Threading.Interlocked.Decrement(ref lCounter) == 0)
                     {
-                        HttpTerminate(0x00000002, IntPtr.Zero);
+                        HttpTerminate(HTTP_INITIALIZE_CONFIG, IntPtr.Zero);
                     }
                 }
             }
@@ -341,7 +340,7 @@ namespace Core.NET
 
             using (HttpInitializeHelper oHI = new HttpInitializeHelper())
             {
-                if (oHI.LastError!=0)
+                if (oHI.LastError!=SystemErrorCodes.ERROR_SUCCESS)
                 {
                     TraceClientHelpers.LogError("Failed to intialize HTTP API with error {0:X}.",oHI.LastError);
                     throw new Exception("Failed to bind certificate to Port. HTTP API initialization failure.");
@@ -413,7 +412,7 @@ namespace Core.NET
                         Marshal.StructureToPtr(oCfgSSLSet, configIntPtr, false);
 
                         uiRes = HttpSetServiceConfiguration(IntPtr.Zero, HTTP_SERVICE_CONFIG_ID.HttpServiceConfigSSLCertInfo, configIntPtr, iParamLen, IntPtr.Zero);
-                        if(uiRes!=0)
+                        if(uiRes!=SystemErrorCodes.ERROR_SUCCESS)
                         {
                             TraceClientHelpers.LogError("HttpSetServiceConfiguration failed to bind certificate to port with error {0:X}.", uiRes);
                             throw new Exception("Failed to bind certificate to Port. Binding failure.");
@@ -468,7 +467,7 @@ namespace Core.NET
             int iQrySize = Marshal.SizeOf(typeof(HTTP_SERVICE_CONFIG_SSL_QUERY));
             using (HttpInitializeHelper oHI = new HttpInitializeHelper())
             { 
-                if (oHI.LastError!=0)
+                if (oHI.LastError!=SystemErrorCodes.ERROR_SUCCESS)
                 {
                     TraceClientHelpers.LogError("Failed to intialize HTTP API with error {0:X}.", oHI.LastError);
                     throw new Exception("Failed to test need for certificate binding. HTTP API initialization failure.");
@@ -496,14 +495,14 @@ namespace Core.NET
                     // Any other result from the first call, including no record for this key,
                     // leaves ptrOutputConfigInfo at zero. The method then reports that a binding
                     // is needed and nothing needs deleting.
-                    if (uiRes == 122) // ERROR_INSUFFICIENT_BUFFER
+                    if (uiRes == SystemErrorCodes.ERROR_INSUFFICIENT_BUFFER)
                     {
                         // Allocate the necessary buffer.
                         ptrOutputConfigInfo = Marshal.AllocHGlobal(iRetLen);
 
                         // Make the second call to the HttpQueryServiceConfiguration function.
                         uiRes = HttpQueryServiceConfiguration(IntPtr.Zero, HTTP_SERVICE_CONFIG_ID.HttpServiceConfigSSLCertInfo, ptrQuery, iQrySize, ptrOutputConfigInfo, iRetLen, out iRetLen, IntPtr.Zero);
-                        if (uiRes!=0)
+                        if (uiRes!=SystemErrorCodes.ERROR_SUCCESS)
                         {
                             TraceClientHelpers.LogError("Failed on call to HttpQueryServiceConfiguration with error {0:X}.", uiRes);
                             throw new Exception("Failed to acquire certificate binding details.");
@@ -581,7 +580,7 @@ namespace Core.NET
             HTTP_SERVICE_CONFIG_SSL_SET oQrySSL = new HTTP_SERVICE_CONFIG_SSL_SET();
             using (HttpInitializeHelper oHI = new HttpInitializeHelper())
             {
-                if (oHI.LastError!=0)
+                if (oHI.LastError!=SystemErrorCodes.ERROR_SUCCESS)
                 {
                     TraceClientHelpers.LogError("Failed to intialize HTTP API with error {0:X}.", oHI.LastError);
                     throw new Exception("Failed to delete the certificate binding. HTTP API initialization failure.");
@@ -599,7 +598,7 @@ namespace Core.NET
 
                     uiRes = HttpDeleteServiceConfiguration(IntPtr.Zero, HTTP_SERVICE_CONFIG_ID.HttpServiceConfigSSLCertInfo, ptrQuery, Marshal.SizeOf(oQrySSL.GetType()), IntPtr.Zero);
 
-                    if (uiRes!=0)
+                    if (uiRes!=SystemErrorCodes.ERROR_SUCCESS)
                     {
                         TraceClientHelpers.LogError("Failed to delete the existing binding with error {0:X}.", uiRes);
                         throw new Exception("Failed to delete the existing certificate binding.");
