@@ -20,11 +20,11 @@ namespace AzureAD.Library.Helpers
             }
         }
 
-        internal static void CheckIsOutOfRange(string paramName, int paramValue, int minVlaue, int maxValue, Logger logger)
+        internal static void CheckIsOutOfRange(string paramName, int paramValue, int minValue, int maxValue, Logger logger)
         {
-            if (paramValue < minVlaue || paramValue > maxValue)
+            if (paramValue < minValue || paramValue > maxValue)
             {
-                logger.LogError($"{paramName} parameter value [{paramValue}] is out of range [{minVlaue}-{maxValue}]");
+                logger.LogError($"{paramName} parameter value [{paramValue}] is out of range [{minValue}-{maxValue}]");
                 throw new ArgumentOutOfRangeException(paramName);
             }
         }
